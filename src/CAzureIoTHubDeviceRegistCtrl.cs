@@ -196,7 +196,7 @@ namespace AzureIoTService
         {
             try
             {
-                OnWriteLine("CAzureIoTHubDeviceRegistCtrl:ConnectionStringService");
+                OnWriteLine?.Invoke("CAzureIoTHubDeviceRegistCtrl:ConnectionStringService");
                 _strConnStr = strConnStr;
                 _RegistryManager = RegistryManager.CreateFromConnectionString(strConnStr);
                 // Must run after the manager is created. ValueHostName is set here, and every
@@ -205,7 +205,7 @@ namespace AzureIoTService
             }
             catch (Exception ex)
             {
-                OnWriteLine("ConnectionStringService", ex);
+                OnWriteLine?.Invoke("ConnectionStringService", ex);
                 throw ex;
             }
         }
@@ -261,12 +261,12 @@ namespace AzureIoTService
             }
             catch (ArgumentException ex)
             {
-                OnWriteLine("CheckDeviceRegistSync", ex);
-                throw new ArgumentNullException(E_ARGUMENTEXCEPTION);
+                OnWriteLine?.Invoke("CheckDeviceRegistSync", ex);
+                throw new ArgumentNullException(null, E_ARGUMENTEXCEPTION);
             }
             catch(Exception ex)
             {
-                OnWriteLine("CheckDeviceRegistSync", ex);
+                OnWriteLine?.Invoke("CheckDeviceRegistSync", ex);
                 throw ex;
             }
         }
@@ -317,7 +317,7 @@ namespace AzureIoTService
             }
             catch (Exception ex)
             {
-                OnWriteLine("GetDeviceListSync", ex);
+                OnWriteLine?.Invoke("GetDeviceListSync", ex);
                 throw ex;
             }
         }
@@ -430,14 +430,14 @@ namespace AzureIoTService
             }
             catch (ArgumentNullException anEx)
             {
-                OnWriteLine("AddDeviceID", anEx);
+                OnWriteLine?.Invoke("AddDeviceID", anEx);
                 // Also catches the null-manager case above. The rethrown exception carries the
                 // fixed message only.
-                throw new ArgumentNullException(E_ARGUMENTNULLEXCEPTION);
+                throw new ArgumentNullException(null, E_ARGUMENTNULLEXCEPTION);
             }
             catch (Exception ex)
             {
-                OnWriteLine("AddDeviceID", ex);
+                OnWriteLine?.Invoke("AddDeviceID", ex);
                 throw ex;
             }
         }
@@ -465,12 +465,12 @@ namespace AzureIoTService
             }
             catch(ArgumentNullException anEx)
             {
-                OnWriteLine("DeleteDevice", anEx);
-                throw new ArgumentNullException(E_ARGUMENTNULLEXCEPTION);
+                OnWriteLine?.Invoke("DeleteDevice", anEx);
+                throw new ArgumentNullException(null, E_ARGUMENTNULLEXCEPTION);
             }
             catch (Exception ex)
             {
-                OnWriteLine("DeleteDevice", ex);
+                OnWriteLine?.Invoke("DeleteDevice", ex);
                 throw ex;
             }
         }
@@ -530,14 +530,14 @@ namespace AzureIoTService
             }
             catch (ArgumentException aEx)
             {
-                OnWriteLine("UpDateDevice", aEx);
+                OnWriteLine?.Invoke("UpDateDevice", aEx);
                 // Also catches the null-manager ArgumentNullException, which leaves this method as
                 // a plain ArgumentException.
                 throw new ArgumentException(aEx.Message);
             }
             catch (Exception ex)
             {
-                OnWriteLine("UpDateDevice", ex);
+                OnWriteLine?.Invoke("UpDateDevice", ex);
                 throw ex;
             }
         }
@@ -573,12 +573,12 @@ namespace AzureIoTService
             {
                 if (_RegistryManager != null)
                 {
-                    _RegistryManager.CloseAsync();
+                    _RegistryManager.CloseAsync().Wait();
                 }
             }
             catch(Exception ex)
             {
-                OnWriteLine("CloseAsync",ex);
+                OnWriteLine?.Invoke("CloseAsync",ex);
                 throw ex;
             }
         }

@@ -26,7 +26,7 @@ namespace AzureIoTService.Tests
         }
 
         /// <summary>
-        /// The class calls OnWriteLine unchecked, so a caller subscribes first.
+        /// Collects what the class reports through OnWriteLine.
         /// </summary>
         CAzureIoTHubDeviceRegistCtrl Subscribe(CAzureIoTHubDeviceRegistCtrl ctrl)
         {
@@ -54,6 +54,10 @@ namespace AzureIoTService.Tests
 
             Assert.Throws<ArgumentException>(() => ctrl.ConnectionStringService("HostName=connect.azure-devices.net;SharedAccessKeyName=iothubowner"));
             Assert.Contains(_lstLog, s => s.StartsWith("ConnectionStringService: "));
+
+            ctrl = new CAzureIoTHubDeviceRegistCtrl();
+            ctrl.ConnectionStringService(ConnStr("connect"));
+            Assert.Throws<ArgumentException>(() => ctrl.ConnectionStringService("HostName=connect.azure-devices.net"));
         }
 
         [Fact]
