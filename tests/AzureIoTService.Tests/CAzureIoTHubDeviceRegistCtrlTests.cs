@@ -123,7 +123,6 @@ namespace AzureIoTService.Tests
 
             ctrl = Connect();
             ctrl.Dispose();
-            Subscribe(ctrl);
             ex = await Assert.ThrowsAsync<ArgumentNullException>(() => ctrl.AddDeviceIdSync(new List<string> { "dev1" }));
             Assert.Contains(E_ARGUMENTNULLEXCEPTION, ex.Message);
         }
