@@ -115,9 +115,9 @@ namespace AzureIoTService
         //------------<< パブリック変数 >> -------------
         // プロトコルを指定する。
         // "1" Protocol.MQTT
-        // "2" Preotocol.HTTP
+        // "2" Protocol.HTTP
         // "3" Protocol.AMQP
-        public string ValueProtocolStr { get; set; } = "2";
+        public string ValueProtocolStr { get; set; } = CDefineService.PROTOCOL_HTTP;
 
 
 
@@ -278,8 +278,8 @@ namespace AzureIoTService
         {
             try
             {
-                // int.MaxValue asks for every device in one call.
-                var devices = await _RegistryManager.GetDevicesAsync(int.MaxValue);
+                // MAX_DEVICES asks for every device in one call.
+                var devices = await _RegistryManager.GetDevicesAsync(CDefineService.MAX_DEVICES);
                 if (devices == null)
                 {
                     _aryDevices = null;
