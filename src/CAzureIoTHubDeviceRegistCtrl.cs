@@ -393,11 +393,11 @@ namespace AzureIoTService
                     // generated ID and generated keys.
                     aryRegistData = new List<string>() { "" };
                 }
-                // Items are read by position: 0 device ID, 1 primary key, 2 secondary key. Missing
-                // items count as empty.
-                string sDevice = (aryRegistData.Count > 0) ? aryRegistData[0] : "";
-                string sPrimary = (aryRegistData.Count > 1) ? aryRegistData[1] : "";
-                string sSecondary = (aryRegistData.Count > 2) ? aryRegistData[2] : "";
+                // Items are read by position (CDefineService.LIST_EXECUTE_*): device ID, primary key,
+                // secondary key. Missing items count as empty.
+                string sDevice = (aryRegistData.Count > CDefineService.LIST_EXECUTE_ID) ? aryRegistData[CDefineService.LIST_EXECUTE_ID] : "";
+                string sPrimary = (aryRegistData.Count > CDefineService.LIST_EXECUTE_PRIM) ? aryRegistData[CDefineService.LIST_EXECUTE_PRIM] : "";
+                string sSecondary = (aryRegistData.Count > CDefineService.LIST_EXECUTE_SCND) ? aryRegistData[CDefineService.LIST_EXECUTE_SCND] : "";
 
                 // デバイスIDが空の場合は自動生成
                 if (string.IsNullOrEmpty(sDevice))
@@ -506,12 +506,12 @@ namespace AzureIoTService
                     // generated keys, not kept from the hub.
                     throw new ArgumentException();
                 }
-                sPrimary = (aryRegistData.Count > 1) ? aryRegistData[1] : "";
-                sSecondary = (aryRegistData.Count > 2) ? aryRegistData[2] : "";
+                sPrimary = (aryRegistData.Count > CDefineService.LIST_EXECUTE_PRIM) ? aryRegistData[CDefineService.LIST_EXECUTE_PRIM] : "";
+                sSecondary = (aryRegistData.Count > CDefineService.LIST_EXECUTE_SCND) ? aryRegistData[CDefineService.LIST_EXECUTE_SCND] : "";
                 // An empty list throws ArgumentOutOfRangeException here. That is an
                 // ArgumentException, so it is rethrown below as a plain ArgumentException with the
                 // same message.
-                sDevice = aryRegistData[0];
+                sDevice = aryRegistData[CDefineService.LIST_EXECUTE_ID];
                 var dDevice = new Device(sDevice);
                 dDevice.Authentication = new AuthenticationMechanism();
                 // プライマリKeyかセカンドリKeyが空の場合はキー作成処理

@@ -48,15 +48,15 @@ namespace AzureIoTService
 
         #region << パブリック定数-リスト配列添え字値 >>
         /// <summary>
-        /// リスト配列　sAryDeviceConnState[]
+        /// リスト配列　aryRegistData[]
         /// </summary>
         public const int LIST_EXECUTE_ID = 0;
         /// <summary>
-        /// リスト配列　sAryDeviceConnState[]
+        /// リスト配列　aryRegistData[]
         /// </summary>
         public const int LIST_EXECUTE_PRIM = 1;
         /// <summary>
-        /// リスト配列　sAryDeviceConnState[]
+        /// リスト配列　aryRegistData[]
         /// </summary>
         public const int LIST_EXECUTE_SCND = 2;
 
