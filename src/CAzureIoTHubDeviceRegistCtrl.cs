@@ -329,15 +329,14 @@ namespace AzureIoTService
         /// <param name="src"></param>
         private string CreateDeviceTimeValue(DateTime src)
         {
-            // Formatted with the current culture.
-            string strReturn = System.Convert.ToString(src);
             // Zero ticks is DateTime.MinValue, the value of a time that was never set. It becomes
             // "" instead of a formatted date.
             if (src.Ticks == 0)
             {
                 return "";
             }
-            return strReturn;
+            // Formatted with the current culture.
+            return System.Convert.ToString(src);
         }
 
         /// <summary>
